@@ -22,6 +22,7 @@ namespace NorlaRo
         private AppItem currentApp;
 
         private const string CurrentVersion = "0.1.1.0";
+        private static readonly string CatalogUrl = Environment.GetEnvironmentVariable("NORLARO_CATALOG_URL") ?? "https://catalog.example/store/mobile/";
 
         public MainPage()
         {
@@ -43,7 +44,7 @@ namespace NorlaRo
             try
             {
                 HttpClient client = new HttpClient();
-                string json = await client.GetStringAsync("https://catalog.example/store/mobile/status.json");
+                string json = await client.GetStringAsync(CatalogUrl + "status.json");
 
                 StoreStatus status = JsonConvert.DeserializeObject<StoreStatus>(json);
                 Version latestVersion = new Version(status.latestVersion);
@@ -118,7 +119,7 @@ namespace NorlaRo
             {
                 using (HttpClient client = new HttpClient())
                 {
-                    string json = await client.GetStringAsync("http://catalog.example/store/mobile/apps.json");
+                    string json = await client.GetStringAsync(CatalogUrl + "apps.json");
 
                     allApps = JsonConvert.DeserializeObject<List<AppItem>>(json);
 
@@ -172,7 +173,7 @@ namespace NorlaRo
             {
                 using (HttpClient client = new HttpClient())
                 {
-                    string json = await client.GetStringAsync("https://catalog.example/store/mobile/tile.json");
+                    string json = await client.GetStringAsync(CatalogUrl + "tile.json");
 
                     dynamic data = JsonConvert.DeserializeObject(json);
 
