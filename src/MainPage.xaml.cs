@@ -252,11 +252,11 @@ $@"
                 DownloadProgress.Value = 0;
                 DownloadStatus.Text = "Downloading…";
 
-                Uri fileUrl = new Uri(currentApp.DownloadUrl);
+                Uri fileUri = new Uri(currentApp.DownloadUrl);
                 StorageFile file = await ApplicationData.Current.LocalFolder.CreateFileAsync(currentApp.FileName, CreationCollisionOption.ReplaceExisting);
 
                 BackgroundDownloader downloader = new BackgroundDownloader();
-                DownloadOperation downloadOperation = downloader.CreateDownload(fileUrl, file);
+                DownloadOperation downloadOperation = downloader.CreateDownload(fileUri, file);
 
                 Task<DownloadOperation> downloadTask = downloadOperation.StartAsync().AsTask();
 
